@@ -92,17 +92,15 @@ namespace KSoPlaniBD.Tests
         [Fact]
         public void ProgramLoginDevuelveElCodigoDelServidor()
         {
+            cliente.Set_Appserver("localhost", puerto);
+            Assert.Equal(1, cliente.ProgramLogin(new object[] { "ana", "" }, out datos, out error));
+            Assert.Equal("Usuario o contraseña vacíos", error);
+            COMException e = Assert.Throws<COMException>(() => cliente.BuscarFechaServidor());
+            Assert.Equal("Sesión no iniciada", e.Message);
+
             Conectar(puerto);
             Assert.Equal(new object[] { "ana" }, (object[])datos);
             Assert.Equal("", error);
-
-            KSoPlani rechazado = new KSoPlani();
-            rechazado.Set_Appserver("localhost", puerto);
-            Assert.Equal(1, rechazado.ProgramLogin(new object[] { "ana", "" }, out datos, out error));
-            Assert.Equal("Usuario o contraseña vacíos", error);
-            COMException e = Assert.Throws<COMException>(() => rechazado.BuscarFechaServidor());
-            Assert.Equal("Sesión no iniciada", e.Message);
-            rechazado.Dispose();
         }
 
         [Fact]
