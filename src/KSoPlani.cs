@@ -585,6 +585,9 @@ namespace KSoPlaniBD
             // failure.
             g_valueA = valueA;
             g_valueB = valueB;
+            // The current channel is closed, or aborted when it is faulted, before it is replaced,
+            // so that its connection is released.
+            Dispose();
             // A new channel replaces the current one on every call. Every later call, including
             // the retries after InicializaServer, uses this channel. Until this runs, com is null,
             // and calls fail with NullReferenceException wrapped in a COMException.
