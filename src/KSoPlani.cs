@@ -494,8 +494,7 @@ namespace KSoPlaniBD
             try
             {
                 object[] parametros = (object[])pDataIN;
-                int pInRegreso = com.GenerarRMT(parametros);
-                return pInRegreso;
+                return com.GenerarRMT(parametros);
             }
             catch (System.ServiceModel.FaultException e)
             {
