@@ -3,16 +3,16 @@ using System.ServiceModel;
 namespace KactusDiscovery
 {
     /// <summary>
-    /// Builds the net.tcp session to the application server at host valueA and port valueB. There is
-    /// no Windows security under Mono, so the binding runs without it.
+    /// Builds the net.tcp session to the application server at the given host and port. There is no
+    /// Windows security under Mono, so the binding runs without it.
     /// </summary>
     public class ServiceWrapper<T>
     {
         ChannelFactory<T> factory;
 
-        public ServiceWrapper(string valueA, string valueB)
+        public ServiceWrapper(string host, string puerto)
         {
-            factory = new ChannelFactory<T>(new NetTcpBinding(SecurityMode.None), new EndpointAddress("net.tcp://" + valueA + ":" + valueB + "/"));
+            factory = new ChannelFactory<T>(new NetTcpBinding(SecurityMode.None), new EndpointAddress("net.tcp://" + host + ":" + puerto + "/"));
         }
 
         /// <summary>
