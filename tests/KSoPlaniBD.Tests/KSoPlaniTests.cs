@@ -199,7 +199,7 @@ namespace KSoPlaniBD.Tests
         public void EscriturasMidasLleganAlServidor()
         {
             Conectar(puerto);
-            int errores = -1;
+            int errores;
             Assert.Same(DBNull.Value, cliente.AS_ApplyUpdates("Empleados", "delta", 0, out errores, ref propietario));
             Assert.Equal(0, errores);
             object parametros = "";
